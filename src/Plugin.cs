@@ -206,7 +206,7 @@ Ashlands_Ruins_Ramp_Upsidedown|Обратный пандус руин|S|Grausten
                     // NoRuinRemoval protects the world copies of exactly these.
                     Added.Add(e.Prefab);
                 }
-                var donorFor = e.Station == Station.Forge ? donor : stoneDonor;
+                var donorFor = e.Station == Station.BlackForge ? donor : stoneDonor;
 
                 piece.m_name = e.Name;
                 piece.m_description = "";
@@ -214,7 +214,7 @@ Ashlands_Ruins_Ramp_Upsidedown|Обратный пандус руин|S|Grausten
                 // shown.
                 piece.m_category = 0;
                 piece.m_usage = DvergrTag;
-                piece.m_craftingStation = e.Station == Station.Forge ? forge : stonecutter;
+                piece.m_craftingStation = e.Station == Station.BlackForge ? forge : stonecutter;
                 piece.m_resources = resources.ToArray();
                 piece.m_canBeRemoved = true;
                 piece.m_enabled = true;
