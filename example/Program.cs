@@ -82,16 +82,22 @@ namespace Example
 
     public static class Program
     {
+        /// <summary>
+        /// BepInEx adds the plug-in to its manager object, which calls its Awake; then Jotunn says the
+        /// game's prefabs are there and the pieces are registered.
+        /// </summary>
+        public static void Load()
+        {
+            new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            PrefabManager.InvokeOnVanillaPrefabsAvailable();
+            PieceManager.InvokeOnPiecesRegistered();
+        }
+
         public static void Main()
         {
             var world = new World();
-
-            // BepInEx: the plug-in is added to its manager object, which calls its Awake.
-            new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-
-            // Jotunn: the game's prefabs are there, then the pieces are registered, twice.
-            PrefabManager.InvokeOnVanillaPrefabsAvailable();
-            PieceManager.InvokeOnPiecesRegistered();
+            Load();
+            // A second registration, as when Jotunn registers again.
             PieceManager.InvokeOnPiecesRegistered();
 
             // The game: a player opens the build menu before and after learning the forge and two materials.

@@ -12,18 +12,13 @@ using Xunit;
 // every test, and no two tests run at once, since they read the console.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>The example's world with the plug-in loaded as the example loads it: Awake, then Jotunn's two events.</summary>
+/// <summary>The example's world with the plug-in loaded by the example's own Load.</summary>
 public sealed class Loaded
 {
     public readonly World World = new World();
     public readonly string Log;
 
-    public Loaded() => Log = Output.Of(() =>
-    {
-        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-        PrefabManager.InvokeOnVanillaPrefabsAvailable();
-        PieceManager.InvokeOnPiecesRegistered();
-    });
+    public Loaded() => Log = Output.Of(Program.Load);
 }
 
 public static class Output
