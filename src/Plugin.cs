@@ -313,19 +313,17 @@ Ashlands_Ruins_Ramp_Upsidedown|Обратный пандус руин|S|Grausten
             /// </summary>
             private static void Prefix(HashSet<string> knownRecipies, Player player)
             {
-                var __instance = player;
-                if (__instance == null || knownRecipies == null) return;
+                if (player == null || knownRecipies == null) return;
                 // Nothing is done before Prepare has run or when every entry was skipped.
                 if (Prepared.Count == 0) return;
 
-                var known = knownRecipies;
                 var learned = 0;
                 foreach (var prefab in Prepared)
                 {
                     var piece = prefab.GetComponent<Piece>();
-                    if (piece != null && !known.Contains(piece.m_name) && __instance.HaveRequirements(piece, Player.RequirementMode.IsKnown))
+                    if (piece != null && !knownRecipies.Contains(piece.m_name) && player.HaveRequirements(piece, Player.RequirementMode.IsKnown))
                     {
-                        known.Add(piece.m_name);
+                        knownRecipies.Add(piece.m_name);
                         learned++;
                     }
                 }
@@ -334,22 +332,22 @@ Ashlands_Ruins_Ramp_Upsidedown|Обратный пандус руин|S|Grausten
                 {
                     Log.LogInfo("Дверги: изучено деталей " + learned + ".");
                 }
-                else if (!_explained && Prepared.Count(p => !known.Contains(p.GetComponent<Piece>().m_name)) > 0)
+                else if (!_explained && Prepared.Count(p => !knownRecipies.Contains(p.GetComponent<Piece>().m_name)) > 0)
                 {
                     _explained = true;
-                    foreach (var prefab in Prepared.Where(p => !known.Contains(p.GetComponent<Piece>().m_name)).Take(4))
+                    foreach (var prefab in Prepared.Where(p => !knownRecipies.Contains(p.GetComponent<Piece>().m_name)).Take(4))
                     {
                         var piece = prefab.GetComponent<Piece>();
                         var station = piece.m_craftingStation != null ? piece.m_craftingStation.m_name : "нет";
-                        var stationOk = piece.m_craftingStation == null || Stations(__instance).ContainsKey(station);
+                        var stationOk = piece.m_craftingStation == null || Stations(player).ContainsKey(station);
                         var missing = string.Join(",", piece.m_resources
-                            .Where(r => r.m_resItem != null && !Materials(__instance).Contains(r.m_resItem.m_itemData.m_shared.m_name))
+                            .Where(r => r.m_resItem != null && !Materials(player).Contains(r.m_resItem.m_itemData.m_shared.m_name))
                             .Select(r => r.m_resItem.name + "(" + r.m_resItem.m_itemData.m_shared.m_name + ")"));
                         Log.LogInfo(
                             "Дверги: " + prefab.name + " не изучена — enabled=" + piece.m_enabled +
                             ", станция " + station + " известна=" + stationOk + ", неизвестные материалы [" + missing + "]; " +
-                            "известных станций " + Stations(__instance).Count + ": " +
-                            string.Join(",", Stations(__instance).Keys.Take(12)) + "; вызов №" + _calls + ".");
+                            "известных станций " + Stations(player).Count + ": " +
+                            string.Join(",", Stations(player).Keys.Take(12)) + "; вызов №" + _calls + ".");
                     }
                 }
             }
