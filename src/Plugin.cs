@@ -166,7 +166,7 @@ Ashlands_Ruins_Ramp_Upsidedown|Обратный пандус руин|S|Grausten
             var stoneDonor = PrefabManager.Cache.GetPrefab<Piece>("blackmarble_1x1");
 
             var missing = 0;
-            var noBuild = 0;
+            var iconsQueued = 0;
             foreach (var e in _entries)
             {
                 var prefab = PrefabManager.Cache.GetPrefab<GameObject>(e.Prefab);
@@ -227,14 +227,13 @@ Ashlands_Ruins_Ramp_Upsidedown|Обратный пандус руин|S|Grausten
                     piece.m_placeEffect = donorFor.m_placeEffect;
                 }
 
-                // noBuild counts the icons queued for drawing. The sprite arrives later through
-                // the callback, so the icon stays empty until the render finishes.
+                // The sprite arrives later through the callback, so the icon stays empty until the
+                // render finishes.
                 if (piece.m_icon == null)
                 {
-                    noBuild++;
+                    iconsQueued++;
                     // Значка нет — рисуем его по префабу.
-                    var target = piece;
-                    RenderManager.Instance.EnqueueRender(prefab, sprite => target.m_icon = sprite);
+                    RenderManager.Instance.EnqueueRender(prefab, sprite => piece.m_icon = sprite);
                 }
 
                 Catalogued.Add(e.Prefab);
@@ -243,7 +242,7 @@ Ashlands_Ruins_Ramp_Upsidedown|Обратный пандус руин|S|Grausten
 
             Log.LogInfo("Дверги: подготовлено " + Prepared.Count +
                         " деталей (из них " + Added.Count + " без строительной части в игре), " +
-                        "значков рисуется " + noBuild + ", пропущено " + missing + ".");
+                        "значков рисуется " + iconsQueued + ", пропущено " + missing + ".");
         }
 
         private static void AddToHammer()
