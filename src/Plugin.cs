@@ -25,7 +25,7 @@ namespace DvergrBuild
         public const string Version = "0.1.6";
         private const string CategoryName = "Дверги";
 
-        internal static new BepInEx.Logging.ManualLogSource Log;
+        internal static BepInEx.Logging.ManualLogSource Log;
 
         internal static ConfigEntry<bool> Enabled;
 
