@@ -363,12 +363,12 @@ Ashlands_Ruins_Ramp_Upsidedown|Обратный пандус руин|S|Grausten
             private static int _last = -1;
             private static void Postfix(PieceTable pieceTable)
             {
-                var ours = pieceTable.m_availablePieces.Count(p => p != null && (p.m_usage & DvergrTag) != 0);
-                var all = pieceTable.m_pieces.Count(p => p != null && Catalogued.Contains(p.name));
-                if (ours != _last)
+                var ourAvailable = pieceTable.m_availablePieces.Count(p => p != null && (p.m_usage & DvergrTag) != 0);
+                var ourInTable = pieceTable.m_pieces.Count(p => p != null && Catalogued.Contains(p.name));
+                if (ourAvailable != _last)
                 {
-                    _last = ours;
-                    Log.LogInfo("Дверги: в таблице " + pieceTable.name + " наших деталей " + all + ", доступных игроку " + ours + ", всего доступно " + pieceTable.m_availablePieces.Count + ".");
+                    _last = ourAvailable;
+                    Log.LogInfo("Дверги: в таблице " + pieceTable.name + " наших деталей " + ourInTable + ", доступных игроку " + ourAvailable + ", всего доступно " + pieceTable.m_availablePieces.Count + ".");
                 }
             }
         }
@@ -391,12 +391,12 @@ Ashlands_Ruins_Ramp_Upsidedown|Обратный пандус руин|S|Grausten
                 if (ghost.GetComponentsInChildren<Collider>().Any(c =>
                     c.enabled && !c.isTrigger && (!(c is MeshCollider m) || m.convex))) return;
 
-                var meshes = ghost.GetComponentsInChildren<Renderer>().Where(r => r.enabled && r.gameObject.activeInHierarchy).ToArray();
-                if (meshes.Length == 0) return;
+                var renderers = ghost.GetComponentsInChildren<Renderer>().Where(r => r.enabled && r.gameObject.activeInHierarchy).ToArray();
+                if (renderers.Length == 0) return;
 
                 // A single world-space box that covers all enabled and active renderers.
-                var bounds = meshes[0].bounds;
-                foreach (var r in meshes.Skip(1)) bounds.Encapsulate(r.bounds);
+                var bounds = renderers[0].bounds;
+                foreach (var r in renderers.Skip(1)) bounds.Encapsulate(r.bounds);
 
                 var box = ghost.AddComponent<BoxCollider>();
                 box.center = ghost.transform.InverseTransformPoint(bounds.center);
