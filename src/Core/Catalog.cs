@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
 namespace DvergrBuild.Core
 {
     public enum Station { BlackForge, Stonecutter }
@@ -11,10 +16,10 @@ namespace DvergrBuild.Core
         /// Lines that cannot be used are reported in errors and skipped, and parsing always goes
         /// on. Callers must pass a non-null errors list.
         /// </summary>
-        public static System.Collections.Generic.List<Entry> Parse(string text, System.Collections.Generic.List<string> errors)
+        public static List<Entry> Parse(string text, List<string> errors)
         {
-            var list = new System.Collections.Generic.List<Entry>();
-            var seen = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+            var list = new List<Entry>();
+            var seen = new HashSet<string>(StringComparer.Ordinal);
             // A null text is treated as empty and gives an empty list. Splitting on newline only
             // is enough because Trim below removes any trailing carriage return.
             foreach (string raw in (text ?? "").Split('\n'))
@@ -22,7 +27,7 @@ namespace DvergrBuild.Core
                 string line = raw.Trim();
                 // Blank lines and lines starting with # are skipped without an error. That is why
                 // the leading newline of Default is harmless.
-                if (line.Length == 0 || line.StartsWith("#", System.StringComparison.Ordinal)) continue;
+                if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
                 string[] f = line.Split('|');
                 // Fewer than four fields, a blank prefab or name, or a station letter other than F
                 // or S rejects the line. Fields after the fifth are ignored.
@@ -49,18 +54,18 @@ namespace DvergrBuild.Core
             return list;
         }
 
-        private static bool TryCosts(string text, System.Collections.Generic.List<Cost> into)
+        private static bool TryCosts(string text, List<Cost> into)
         {
             // Empty pieces are dropped by the split, so an empty or all-comma field yields no
             // entries and returns true. Parse relies on this to accept a missing or blank drop
             // field.
-            foreach (string part in text.Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
+            foreach (string part in text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] kv = part.Trim().Split(':');
                 // Each part must be exactly one name and one whole number of at least 1, read with
                 // the invariant culture. The first bad part fails the whole field.
-                if (kv.Length != 2 || kv[0].Trim() == "" || !int.TryParse(kv[1].Trim(), System.Globalization.NumberStyles.Integer,
-                    System.Globalization.CultureInfo.InvariantCulture, out int n) || n < 1) return false;
+                if (kv.Length != 2 || kv[0].Trim() == "" || !int.TryParse(kv[1].Trim(), NumberStyles.Integer,
+                    CultureInfo.InvariantCulture, out int n) || n < 1) return false;
                 // Parts that were already added stay in the list when a later part fails. Parse
                 // then skips the entry entirely, so the partial list is never used.
                 into.Add(new Cost { Item = kv[0].Trim(), Amount = n });
@@ -73,8 +78,8 @@ namespace DvergrBuild.Core
             // Worth is summed as weight times amount. Example: YggdrasilWood:10,Copper:4 costs
             // 10*1 + 4*1 = 14, and Wood:5,CopperScrap:5 drops 5*0.25 + 5*1 = 6.25, so the piece
             // passes.
-            double cost = System.Linq.Enumerable.Sum(e.Costs, c => ItemWorth(c.Item) * c.Amount);
-            double drop = System.Linq.Enumerable.Sum(e.Drops, d => ItemWorth(d.Item) * d.Amount);
+            double cost = e.Costs.Sum(c => ItemWorth(c.Item) * c.Amount);
+            double drop = e.Drops.Sum(d => ItemWorth(d.Item) * d.Amount);
             // Equal worth counts as covered. An entry with no drops has a drop worth of zero and
             // always passes, because the parser rejects amounts below 1.
             return cost >= drop;
